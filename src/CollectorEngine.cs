@@ -72,6 +72,9 @@ namespace SyslogCollectorPlugin
 
         public CollectorEngine()
         {
+            // Windows codepages for the computers that decode MBCS.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
             try
             {
                 m_schemaCollection = SyslogConfig.SchemaCollection.Instance;
@@ -430,8 +433,6 @@ namespace SyslogCollectorPlugin
         {
             // Create socket for listening.
             Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            // UDP thread is running and listens.
-            m_isUDPServerRunning = true;
             try
             {
                 // Set socket options.
@@ -584,6 +585,7 @@ namespace SyslogCollectorPlugin
                     msgObj.Machine = "N/A";
                     msgObj.MessageText = overWriteMsg;
                     msgObj.Source = MessageSource.Log;
+                    msgObj.TimeStamp = DateTime.Now;
                     msgObj.Type = MessageType.Alert;
 
                     MonitorDataManager.AddNotificationObject(msgObj);
@@ -640,6 +642,9 @@ namespace SyslogCollectorPlugin
                 if (m_UDPThread == null)
                 {
                     m_keepUDPServerRunning = true;
+                    // Marked running before the thread starts, so that the parsing and
+                    // processing threads started next do not end at once.
+                    m_isUDPServerRunning = true;
 
                     m_UDPThread = new Thread(this.UDPListener);
                     m_UDPThread.Name = m_UDPThreadName;
@@ -697,7 +702,6 @@ namespace SyslogCollectorPlugin
                 int position = 0;
                 byte[] incoming = new byte[1024];
                 byte[] buffer = new byte[1024];
-                bool parseMore = false;
                 string message = string.Empty;
 
                 while (m_keepTCPServerRunning)
@@ -732,16 +736,8 @@ namespace SyslogCollectorPlugin
                     {
                         for (int i = 0; i < read; ++i)
                         {
-                            // If an oversized message was cut in the previous pass,
-                            // the next line end clears the flag.
-                            if (parseMore && (buffer[i] == CR || buffer[i] == LF))
-                            {
-                                parseMore = false;
-                                continue;
-                            }
-
                             // Skip all CR LF chars begining the message.
-                            if (position == 0 && (buffer[i] == CR || buffer[i] == LF))
+                            if (position == 0 && message.Length == 0 && (buffer[i] == CR || buffer[i] == LF))
                             {
                                 continue;
                             }
@@ -781,10 +777,10 @@ namespace SyslogCollectorPlugin
                                 position++;
                             }
                             // detect overflow.
-                            if (1024 == position || i == 1023)
+                            if (1024 == position)
                             {
-                                // Overflow detected parse message immediately.
-                                // Convert the data to a string
+                                // A full incoming buffer is a piece of an oversized message: add it to
+                                // the message, which is queued at its CR/LF or by the safecheck.
                                 LANDETROLog.LogWarning("Oversized message detected!");
 
                                 string computerSource = clientEP.Address.ToString();
@@ -810,8 +806,6 @@ namespace SyslogCollectorPlugin
                                 LANDETROLog.LogInfo("Message: {0}",message);
 
                                 position = 0;
-                                parseMore = true;
-                                break;
                             }
                         } // End of parsing received message.
 
@@ -851,9 +845,6 @@ namespace SyslogCollectorPlugin
         {
             IPEndPoint localIP = new IPEndPoint(IPAddress.Any, TCPPort);
             Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-
-            // Mark that server is running.
-            m_isTCPServerRunning = true;
 
             try
             {
@@ -939,6 +930,9 @@ namespace SyslogCollectorPlugin
                 if (m_TCPThread == null)
                 {
                     m_keepTCPServerRunning = true;
+                    // Marked running before the thread starts, so that the parsing and
+                    // processing threads started next do not end at once.
+                    m_isTCPServerRunning = true;
 
                     m_TCPThread = new Thread(this.TCPListener);
                     m_TCPThread.Name = m_TCPThreadName;
