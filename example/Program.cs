@@ -33,7 +33,7 @@ ConfigurationObject configuration = new ConfigurationObject();
 plugin.Initialize(configuration);
 Console.WriteLine("Data protocols: " + string.Join(", ", configuration.DataProtocols));
 Console.WriteLine("SyslogStartServer: " + plugin.ProcessData("SyslogStartServer", null, false, "SyslogHost", false));
-Console.WriteLine("Listening; press Enter to stop.");
+Console.WriteLine("Press Enter to stop.");
 Console.ReadLine();
 Console.WriteLine("SyslogStopServer: " + plugin.ProcessData("SyslogStopServer", null, false, "SyslogHost", false));
 plugin.UnInitialize(null);
