@@ -552,11 +552,7 @@ namespace SyslogCollectorPlugin
                 // Stop listening.
                 m_isUDPServerRunning = false;
 
-                // Listener was bound to enpoint only!
-                if (listener.IsBound)
-                {
-                    listener.Close();
-                }
+                listener.Close();
             }
         }
 
@@ -762,7 +758,7 @@ namespace SyslogCollectorPlugin
                                 }
                                 else
                                 {
-                                    message += Encoding.ASCII.GetString(incoming, 0, position);
+                                    message += Encoding.UTF8.GetString(incoming, 0, position);
                                 }
 
 
@@ -800,7 +796,7 @@ namespace SyslogCollectorPlugin
                                 }
                                 else
                                 {
-                                    message += Encoding.ASCII.GetString(incoming, 0, position);
+                                    message += Encoding.UTF8.GetString(incoming, 0, position);
                                 }
                                 
                                 LANDETROLog.LogInfo("Message: {0}",message);
@@ -835,6 +831,10 @@ namespace SyslogCollectorPlugin
             catch (Exception e)
             {
                 LANDETROLog.LogExceptionEx("Exception when collecting tcp messages, aborting collection: ", e);
+            }
+            finally
+            {
+                ((Socket)sock).Close();
             }
         }
 
@@ -901,10 +901,7 @@ namespace SyslogCollectorPlugin
             {
                 m_isTCPServerRunning = false;
 
-                if (listener.IsBound)
-                {
-                    listener.Close();
-                }
+                listener.Close();
             }
         }
 

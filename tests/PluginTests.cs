@@ -153,6 +153,11 @@ namespace SyslogCollectorPlugin.Tests
                 Event(longText);
                 Event(fullRead);
                 Event("after the long line");
+
+                // A client that ends its side sees the plug-in close the connection.
+                first.Client.Shutdown(SocketShutdown.Send);
+                first.Client.ReceiveTimeout = 5000;
+                Assert.Equal(0, first.Client.Receive(new byte[1]));
             }
             Assert.Equal(3, Count("Oversized message detected!"));
         }
