@@ -385,7 +385,7 @@ namespace SyslogCollectorPlugin
 
                         rowList.Add(m_parsedMessages.Dequeue());
 
-                        if (rowList.Count >= 1000)
+                        if (rowList.Count >= DROWS_PER_INSERT)
                         {
                             break;
                         }
@@ -440,7 +440,7 @@ namespace SyslogCollectorPlugin
                 listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, RECEIVE_BUFFER);
 
                 // Computer IP adress where we listen for incoming messages.
-                IPEndPoint localIP = new IPEndPoint(IPAddress.Parse("0.0.0.0"), UDPPort);
+                IPEndPoint localIP = new IPEndPoint(IPAddress.Any, UDPPort);
 
                 // This may fail from time to time, retry at least 300 times.
                 // udp implemetation can take a few minutes to free the socket !!!
@@ -484,8 +484,8 @@ namespace SyslogCollectorPlugin
                         {                                         // limit the receive buffer to readable size 
                             byte[] newBuff = new byte[listener.Available];
                             bytesReceived = listener.ReceiveFrom(newBuff, ref tempRemoteEP);
-                            Buffer.BlockCopy(newBuff, 0, buffer, 0, 1024);
-                            bytesReceived = 1024;
+                            Buffer.BlockCopy(newBuff, 0, buffer, 0, buffer.Length);
+                            bytesReceived = buffer.Length;
                         }
                         else // bytesLen < 1024
                         {
