@@ -399,13 +399,11 @@ namespace SyslogCollectorPlugin
 
 
                     // Notify about the processed messages.
-                    string message1 = string.Format(Resources.ID_SYSLOG_MESSAGES_PROCESSED, rowList.Count);
-
                     Message msgObj = new Message();
                     msgObj.JobId = "syslog server";
                     msgObj.LogName = "syslog";
                     msgObj.Machine = "N/A";
-                    msgObj.MessageText = message1;
+                    msgObj.MessageText = string.Format(Resources.ID_SYSLOG_MESSAGES_PROCESSED, rowList.Count);
                     msgObj.Source = MessageSource.Log;
                     msgObj.TimeStamp = DateTime.Now;
                     msgObj.Type = MessageType.Informational;
@@ -571,15 +569,12 @@ namespace SyslogCollectorPlugin
             {
                 if (m_owCount % 1000 == 0)
                 {
-
                     // The host is not a monitored machine.
-                    string overWriteMsg = Resources.ID_SYSLOG_ERROR_OVERLOAD;
-
                     Message msgObj = new Message();
                     msgObj.JobId = "N/A";
                     msgObj.LogName = "Syslog";
                     msgObj.Machine = "N/A";
-                    msgObj.MessageText = overWriteMsg;
+                    msgObj.MessageText = Resources.ID_SYSLOG_ERROR_OVERLOAD;
                     msgObj.Source = MessageSource.Log;
                     msgObj.TimeStamp = DateTime.Now;
                     msgObj.Type = MessageType.Alert;
@@ -713,7 +708,7 @@ namespace SyslogCollectorPlugin
                     if (activeSocket.Poll(1 * 1000 * 1000, SelectMode.SelectRead))
                     {
                         read = activeSocket.Receive(buffer);
-                        LANDETROLog.LogInfo("Received = {0}", read.ToString());
+                        LANDETROLog.LogInfo("Received = {0}", read);
                         if (0 == read)
                         {
                             LANDETROLog.LogInfo("Zero sized data received - socket disconnected, stopping thread.");

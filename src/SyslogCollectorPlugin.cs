@@ -176,7 +176,7 @@ namespace SyslogCollectorPlugin
             UdpPort = Int32.Parse(NSESMSettings.NSAdvancedSettings.NSSyslogSettings.O_SyslogSettings.Port);
             // UDP is enabled only when the setting is exactly "1"; any other text, including
             // "true", leaves it disabled.
-            UdpEnabled = (NSESMSettings.NSAdvancedSettings.NSSyslogSettings.O_SyslogSettings.Enabled == "1" ? true : false);
+            UdpEnabled = (NSESMSettings.NSAdvancedSettings.NSSyslogSettings.O_SyslogSettings.Enabled == "1");
 
             // These four values are stored on the plug-in, but the start call here passes only the
             // ports and switches to the engine.
