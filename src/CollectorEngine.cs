@@ -117,15 +117,15 @@ namespace SyslogCollectorPlugin
         public PreParsedMessage PreParseMessage(string message)
         {
             // Extract the priority data from the message.
-            int MessageStart = message.IndexOf("<");
-            int MessageEnd = message.IndexOf(">");
+            int priorityStart = message.IndexOf("<");
+            int priorityEnd = message.IndexOf(">");
 
             PreParsedMessage pm = new PreParsedMessage();
 
             pm.IsOK = false;
-            if (MessageStart == 0 && MessageStart < MessageEnd)
+            if (priorityStart == 0 && priorityStart < priorityEnd)
             {
-                string priorityData = message.Substring(1, MessageEnd - 1);
+                string priorityData = message.Substring(1, priorityEnd - 1);
 
                 int priority = 0;
 
@@ -138,7 +138,7 @@ namespace SyslogCollectorPlugin
                     pm.Severity = priority % 8;
                     pm.DotPriority = string.Format("{0}.{1}", pm.Facility, pm.Severity);
 
-                    pm.Message = message.Substring(MessageEnd + 1).TrimEnd(new char[] { '\0' });
+                    pm.Message = message.Substring(priorityEnd + 1).TrimEnd(new char[] { '\0' });
 
                 }
             }
