@@ -63,7 +63,6 @@ namespace SyslogCollectorPlugin.Tests
             Send("SyslogStopServer");
         }
 
-        // J1
         [Fact]
         public void InitializeRegistersBothProtocolsAndRefusesOtherObjects()
         {
@@ -75,7 +74,6 @@ namespace SyslogCollectorPlugin.Tests
             Assert.Equal(0UL, m_plugin.UnInitialize(null));
         }
 
-        // J2 + J7
         [Fact]
         public void StartPostsOneNoticeAndStopEndsListeningUntilTheNextStart()
         {
@@ -110,7 +108,6 @@ namespace SyslogCollectorPlugin.Tests
             Assert.DoesNotContain("Attempting to start", Output);
         }
 
-        // J3
         [Fact]
         public void UdpDatagramsBecomeEventsAndOnesWithoutPriAreSkipped()
         {
@@ -126,7 +123,6 @@ namespace SyslogCollectorPlugin.Tests
             Assert.DoesNotContain(Events, e => e.Contains("no pri head"));
         }
 
-        // J4
         [Fact]
         public void TcpLinesOfTwoClientsComeOutWholeAcrossReads()
         {
@@ -162,7 +158,6 @@ namespace SyslogCollectorPlugin.Tests
             Assert.Equal(3, Count("Oversized message detected!"));
         }
 
-        // J5
         [Fact]
         public void BsdLinesAreParsedByTheFirstMatchingFormatOfTheSendersSchema()
         {
@@ -206,7 +201,6 @@ namespace SyslogCollectorPlugin.Tests
             }
         }
 
-        // J6
         [Fact]
         public void SendersAreFilteredNamedAndDecodedByTheirComputerSettings()
         {
